@@ -71,7 +71,7 @@ public partial class TorrentFilesWindow : Window
     /// to one of these entries, so a Priority not listed here shows no selection.
     /// </summary>
     public static IReadOnlyList<FilePriorityOption> PriorityOptions { get; } =
-        Array.AsReadOnly(
+        Array.AsReadOnly<FilePriorityOption>(
         [
             new(Priority.DoNotDownload, "Не скачивать"),
             new(Priority.Low, "Низкий"),
