@@ -202,30 +202,29 @@ namespace MonoTorrent.Client
         public event EventHandler<PeerDisconnectedEventArgs>? PeerDisconnected;
 #pragma warning restore CS0067
 
-        public async Task StartAsync()
+        public Task StartAsync()
         {
             if (State is TorrentState.Downloading or TorrentState.Seeding or TorrentState.Metadata or TorrentState.Hashing)
-                return;
+                return Task.CompletedTask;
             if (!HasMetadata)
-            {
                 State = TorrentState.Metadata;
-                return;
-            }
-            // Without resume data the engine checks what is already on disk before it starts.
-            if (!hashChecked)
+            // Without resume data the engine first checks what is already on disk, in the
+            // background, and starts when the check ends.
+            else if (!hashChecked)
+                _ = HashCheckAsync(true);
+            else
             {
-                await HashCheckAsync(false);
-                if (State == TorrentState.Error) return;
+                Error = null;
+                State = files.Where(f => f.Priority != Priority.DoNotDownload).All(f => f.BitField.AllTrue)
+                    ? TorrentState.Seeding
+                    : TorrentState.Downloading;
             }
-            Error = null;
-            State = files.Where(f => f.Priority != Priority.DoNotDownload).All(f => f.BitField.AllTrue)
-                ? TorrentState.Seeding
-                : TorrentState.Downloading;
+            return Task.CompletedTask;
         }
 
         public Task StopAsync()
         {
-            if (State != TorrentState.Hashing) State = TorrentState.Stopped;
+            State = TorrentState.Stopped;
             return Task.CompletedTask;
         }
 
@@ -242,8 +241,6 @@ namespace MonoTorrent.Client
                         Bitfield.Set(piece, ReadPiece(torrent, piece, buffer, out var read)
                             && SHA1.HashData(buffer.AsSpan(0, read)).AsSpan().SequenceEqual(torrent.PieceHashes.AsSpan(piece * 20, 20)));
                 });
-                hashChecked = true;
-                State = TorrentState.Stopped;
             }
             catch (Exception exception)
             {
@@ -251,6 +248,10 @@ namespace MonoTorrent.Client
                 State = TorrentState.Error;
                 return;
             }
+            hashChecked = true;
+            // A stop during the check wins over autoStart.
+            if (State != TorrentState.Hashing) return;
+            State = TorrentState.Stopped;
             if (autoStart) await StartAsync();
         }
 

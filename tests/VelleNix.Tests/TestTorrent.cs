@@ -66,3 +66,44 @@ internal static class TestTorrent
         _ => throw new ArgumentException(value.GetType().Name),
     };
 }
+
+/// <summary>A temporary folder with a data directory, and a TorrentService on it as the program starts one.</summary>
+public abstract class ServiceTest : IDisposable
+{
+    protected readonly string Root = Directory.CreateTempSubdirectory("vellenix-").FullName;
+    protected string DataDirectory => System.IO.Path.Combine(Root, "data");
+    protected string Downloads => System.IO.Path.Combine(Root, "downloads");
+    protected Func<HttpRequestMessage, HttpResponseMessage> Serve = _ => new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
+
+    public void Dispose() => Directory.Delete(Root, true);
+
+    protected async Task<VelleNix.Core.TorrentService> StartAsync(bool startPaused = false)
+    {
+        var service = new VelleNix.Core.TorrentService(DataDirectory, startPaused, new HttpClient(new Handler(this)));
+        await service.InitializeAsync();
+        return service;
+    }
+
+    /// <summary>A .torrent of two files in Root/src, and optionally its data in Downloads.</summary>
+    protected (string Path, string Hash) Torrent(string name, bool withData = false, int seed = 1)
+    {
+        (string, byte[])[] files = [("a.bin", TestTorrent.Data(20000, seed)), ("sub/b.bin", TestTorrent.Data(5000, seed + 1))];
+        if (withData) TestTorrent.WriteData(Downloads, name, files);
+        return TestTorrent.Write(System.IO.Path.Combine(Root, "src"), name, files);
+    }
+
+    protected static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; !condition(); wait += 20)
+        {
+            if (wait > 10000) throw new TimeoutException();
+            await Task.Delay(20);
+        }
+    }
+
+    private sealed class Handler(ServiceTest test) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(test.Serve(request));
+    }
+}
