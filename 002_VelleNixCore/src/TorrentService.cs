@@ -24,10 +24,10 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
     private readonly HashSet<TorrentJob> ratioLifted = [];
     /// <summary>Watch-folder files already tried, so a bad one is not retried every tick.</summary>
     private readonly HashSet<string> watched = new(StringComparer.OrdinalIgnoreCase);
-    private ClientEngine engine = null!;
     private DateTime savedAt;
     private bool ticking;
 
+    internal ClientEngine Engine { get; private set; } = null!;
     public string DataDirectory => dataDirectory;
     public AppSettings Settings { get; private set; } = new();
     /// <summary>No settings file was found: the program runs here for the first time.</summary>
@@ -44,7 +44,7 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
         Directory.CreateDirectory(torrentsDirectory);
         FirstRun = !File.Exists(settingsPath);
         Settings = await ReadAsync<AppSettings>(settingsPath) ?? new AppSettings();
-        engine = new ClientEngine(EngineSettingsOf(DateTime.Now));
+        Engine = new ClientEngine(EngineSettingsOf(DateTime.Now));
         Rss = new RssService(Path.Combine(dataDirectory, "rss.json"), this.http);
         await Rss.LoadAsync();
         var records = new List<(string Key, SessionRecord Record)>();
@@ -56,9 +56,9 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
         {
             var copy = Path.Combine(torrentsDirectory, key + ".torrent");
             var manager = File.Exists(copy)
-                ? await engine.AddAsync(await Torrent.LoadAsync(copy), record.SavePath, TorrentSettingsOf(record))
+                ? await Engine.AddAsync(await Torrent.LoadAsync(copy), record.SavePath, TorrentSettingsOf(record))
                 : MagnetLink.TryParse(record.Source, out var magnet)
-                    ? await engine.AddAsync(magnet, record.SavePath, TorrentSettingsOf(record))
+                    ? await Engine.AddAsync(magnet, record.SavePath, TorrentSettingsOf(record))
                     : null;
             // A record whose torrent is gone cannot be restored; it stays on disk untouched.
             if (manager is null) continue;
@@ -105,8 +105,8 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
         // The service keeps its own copy: the source file may be temporary or deleted later.
         if (data is not null) await File.WriteAllBytesAsync(Path.Combine(torrentsDirectory, Key(hashes) + ".torrent"), data);
         var manager = torrent is null
-            ? await engine.AddAsync(magnet!, savePath, TorrentSettingsOf(record))
-            : await engine.AddAsync(torrent, savePath, TorrentSettingsOf(record));
+            ? await Engine.AddAsync(magnet!, savePath, TorrentSettingsOf(record))
+            : await Engine.AddAsync(torrent, savePath, TorrentSettingsOf(record));
         var job = await AttachAsync(manager, record);
         await SaveAsync(job);
         if (start) await manager.StartAsync();
@@ -173,7 +173,7 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
     /// <summary>The service's own copy and record always go; the data and the user's .torrent on request.</summary>
     public async Task RemoveAsync(TorrentJob job, bool deleteData, bool deleteTorrentFile)
     {
-        await engine.RemoveAsync(job.Manager);
+        await Engine.RemoveAsync(job.Manager);
         Jobs.Remove(job);
         ratioLifted.Remove(job);
         var key = Key(job.Manager.InfoHashes);
@@ -280,7 +280,7 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
         (settings.TrafficSince, settings.TrafficDownloaded, settings.TrafficUploaded) =
             (Settings.TrafficSince, Settings.TrafficDownloaded, Settings.TrafficUploaded);
         Settings = settings;
-        await engine.UpdateSettingsAsync(EngineSettingsOf(DateTime.Now));
+        await Engine.UpdateSettingsAsync(EngineSettingsOf(DateTime.Now));
         foreach (var job in Jobs)
         {
             (job.GlobalRatioLimit, job.GlobalGoalUploadKiB) = (Settings.SeedRatioLimit, Settings.SeedingGoalUploadKiB);
@@ -304,7 +304,7 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
     {
         foreach (var job in Jobs) CountTraffic(job);
         await SaveAllAsync();
-        await engine.StopAllAsync();
+        await Engine.StopAllAsync();
     }
 
     /// <summary>The main window's one-second timer: the background rules.</summary>
@@ -336,8 +336,8 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
                 await SeedingLimitAsync(job);
             }
             var wanted = EngineSettingsOf(now);
-            if (wanted.MaximumDownloadRate != engine.Settings.MaximumDownloadRate || wanted.MaximumUploadRate != engine.Settings.MaximumUploadRate)
-                await engine.UpdateSettingsAsync(wanted);
+            if (wanted.MaximumDownloadRate != Engine.Settings.MaximumDownloadRate || wanted.MaximumUploadRate != Engine.Settings.MaximumUploadRate)
+                await Engine.UpdateSettingsAsync(wanted);
             await QueueAsync();
             await WatchFolderAsync();
             if (now - savedAt >= TimeSpan.FromMinutes(1))

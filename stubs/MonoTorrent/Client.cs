@@ -2,7 +2,7 @@
 // torrent managers, with the members VelleNix calls. It opens no network connection: no peers,
 // trackers or DHT, so a magnet link waits for metadata and rates and transfer counters stay 0.
 // What it does for real: each manager's state, bitfield and file priorities, hash-checking the
-// files on disk against the piece hashes, and moving files.
+// files on disk against the piece hashes, resume data in the cache directory, and moving files.
 using System.Net;
 using System.Security.Cryptography;
 using MonoTorrent.Connections;
@@ -54,6 +54,7 @@ namespace MonoTorrent.Client
     /// <summary>Immutable snapshot of a builder.</summary>
     public sealed class EngineSettings(EngineSettingsBuilder values)
     {
+        public string CacheDirectory => values.CacheDirectory;
         public IPEndPoint? DhtEndPoint => values.DhtEndPoint;
         public int MaximumConnections => values.MaximumConnections;
         public int MaximumDownloadRate => values.MaximumDownloadRate;
@@ -85,10 +86,15 @@ namespace MonoTorrent.Client
         public IReadOnlyList<TorrentManager> Torrents => torrents;
 
         public Task<TorrentManager> AddAsync(Torrent torrent, string saveDirectory, TorrentSettings settings)
-            => Add(new TorrentManager(torrent, new MagnetLink(torrent.InfoHashes, torrent.Name), saveDirectory, settings));
+            => Add(new TorrentManager(torrent, new MagnetLink(torrent.InfoHashes, torrent.Name), saveDirectory, settings, ResumePath(torrent.InfoHashes)));
 
         public Task<TorrentManager> AddAsync(MagnetLink magnetLink, string saveDirectory, TorrentSettings settings)
-            => Add(new TorrentManager(null, magnetLink, saveDirectory, settings));
+            => Add(new TorrentManager(null, magnetLink, saveDirectory, settings, null));
+
+        /// <summary>Where a stopped torrent's checked pieces are kept, so a restart needs no new check.</summary>
+        private string? ResumePath(InfoHashes hashes) => Settings.CacheDirectory.Length == 0
+            ? null
+            : Path.Combine(Settings.CacheDirectory, "fastresume", (hashes.V1 ?? hashes.V2)!.ToHex() + ".fresume");
 
         private Task<TorrentManager> Add(TorrentManager manager)
         {
@@ -102,6 +108,7 @@ namespace MonoTorrent.Client
         {
             await manager.StopAsync();
             torrents.Remove(manager);
+            if (File.Exists(manager.ResumePath)) File.Delete(manager.ResumePath);
         }
 
         public Task UpdateSettingsAsync(EngineSettings settings)
@@ -157,8 +164,9 @@ namespace MonoTorrent.Client
         private readonly List<TorrentManagerFile> files;
         private bool hashChecked;
 
-        internal TorrentManager(Torrent? torrent, MagnetLink magnetLink, string savePath, TorrentSettings settings)
+        internal TorrentManager(Torrent? torrent, MagnetLink magnetLink, string savePath, TorrentSettings settings, string? resumePath)
         {
+            ResumePath = resumePath;
             Torrent = torrent;
             MagnetLink = magnetLink;
             SavePath = savePath;
@@ -167,7 +175,14 @@ namespace MonoTorrent.Client
             Files = [.. files];
             Bitfield = new ReadOnlyBitField(torrent?.PieceCount ?? 0);
             TrackerManager = new TrackerManager(torrent?.AnnounceUrls ?? [magnetLink.AnnounceUrls]);
+            if (resumePath is not null && File.Exists(resumePath) && File.ReadAllBytes(resumePath) is var saved && saved.Length == Bitfield.Length)
+            {
+                for (var piece = 0; piece < saved.Length; piece++) Bitfield.Set(piece, saved[piece] == 1);
+                hashChecked = true;
+            }
         }
+
+        internal string? ResumePath { get; }
 
         public Torrent? Torrent { get; }
         public MagnetLink MagnetLink { get; }
@@ -214,6 +229,8 @@ namespace MonoTorrent.Client
                 _ = HashCheckAsync(true);
             else
             {
+                // Resume data holds only while stopped: after a crash the data is checked again.
+                if (File.Exists(ResumePath)) File.Delete(ResumePath);
                 Error = null;
                 State = files.Where(f => f.Priority != Priority.DoNotDownload).All(f => f.BitField.AllTrue)
                     ? TorrentState.Seeding
@@ -225,6 +242,11 @@ namespace MonoTorrent.Client
         public Task StopAsync()
         {
             State = TorrentState.Stopped;
+            if (hashChecked && ResumePath is not null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ResumePath)!);
+                File.WriteAllBytes(ResumePath, Enumerable.Range(0, Bitfield.Length).Select(piece => (byte)(Bitfield[piece] ? 1 : 0)).ToArray());
+            }
             return Task.CompletedTask;
         }
 
@@ -277,17 +299,17 @@ namespace MonoTorrent.Client
         public Task MoveFilesAsync(string path, bool overwrite)
         {
             var oldFolder = ContainingDirectory;
-            var moves = files.Select(f => (From: f.FullPath, f.Path)).ToList();
-            SavePath = path;
-            foreach (var (from, relative) in moves)
+            var newFolder = Torrent is { Files.Count: > 1 } torrent ? Path.Combine(path, torrent.Name) : path;
+            foreach (var file in files)
             {
+                var (from, to) = (file.FullPath, Path.Combine(newFolder, file.Path));
                 if (!File.Exists(from)) continue;
-                var to = Path.Combine(ContainingDirectory, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                 File.Move(from, to, overwrite);
             }
+            SavePath = path;
             // The torrent's own folder goes along when nothing else is left in it.
-            if (oldFolder != SavePath && oldFolder != ContainingDirectory && Directory.Exists(oldFolder)
+            if (oldFolder != path && oldFolder != newFolder && Directory.Exists(oldFolder)
                 && !Directory.EnumerateFiles(oldFolder, "*", SearchOption.AllDirectories).Any())
                 Directory.Delete(oldFolder, true);
             return Task.CompletedTask;
