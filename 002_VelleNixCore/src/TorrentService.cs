@@ -63,7 +63,6 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
             // A record whose torrent is gone cannot be restored; it stays on disk untouched.
             if (manager is null) continue;
             var job = await AttachAsync(manager, record);
-            job.WasComplete = record.CompletedAt is not null;
             // Without resuming, every torrent waits paused for the user.
             if (!resume) (record.Paused, record.Queued) = (true, false);
             else if (!record.Paused) await manager.StartAsync();

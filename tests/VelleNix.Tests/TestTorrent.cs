@@ -101,7 +101,8 @@ public abstract class ServiceTest : IDisposable
         }
     }
 
-    private sealed class Handler(ServiceTest test) : HttpMessageHandler
+    /// <summary>Answers every request with Serve, so no request leaves this machine.</summary>
+    protected sealed class Handler(ServiceTest test) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             => Task.FromResult(test.Serve(request));
