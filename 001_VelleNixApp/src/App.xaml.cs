@@ -37,7 +37,8 @@ public partial class App : Application
             var service = new TorrentService(dataDirectory, false);
             await service.InitializeAsync();
             MainWindow = new MainWindow(service);
-            MainWindow.Show();
+            // StartMinimized starts in the tray: the window shows from the tray icon.
+            if (!service.Settings.StartMinimized) MainWindow.Show();
         }
         catch (Exception exception)
         {

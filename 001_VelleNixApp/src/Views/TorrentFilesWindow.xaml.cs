@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using VelleNix.App.ViewModels;
 using VelleNix.Core;
 using VelleNix.App.Themes;
 using MonoTorrent;
