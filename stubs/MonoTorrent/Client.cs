@@ -308,8 +308,8 @@ namespace MonoTorrent.Client
                 File.Move(from, to, overwrite);
             }
             SavePath = path;
-            // The torrent's own folder goes along when nothing else is left in it.
-            if (oldFolder != path && oldFolder != newFolder && Directory.Exists(oldFolder)
+            // A multi-file torrent's own folder goes along when nothing else is left in it.
+            if (Torrent is { Files.Count: > 1 } && oldFolder != newFolder && Directory.Exists(oldFolder)
                 && !Directory.EnumerateFiles(oldFolder, "*", SearchOption.AllDirectories).Any())
                 Directory.Delete(oldFolder, true);
             return Task.CompletedTask;

@@ -89,6 +89,10 @@ public sealed class TorrentServiceTests : ServiceTest
 
         Assert.True(File.Exists(Path.Combine(target, "Album", "sub", "b.bin")));
         Assert.False(Directory.Exists(Path.Combine(Downloads, "Album")));
+        var empty = Directory.CreateDirectory(Path.Combine(Root, "empty")).FullName;
+        await service.AddAsync(Magnet, empty, false, null, "");
+        await service.MoveAsync(service.Jobs[1], target);
+        Assert.True(Directory.Exists(empty));
         Assert.Equal(target, (await StartAsyncAfter(service)).Jobs[0].SavePath);
     }
 
