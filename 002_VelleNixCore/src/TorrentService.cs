@@ -62,7 +62,7 @@ public sealed class TorrentService(string dataDirectory, bool startPaused, HttpC
                     : null;
             // A record whose torrent is gone cannot be restored; it stays on disk untouched.
             if (manager is null) continue;
-            var job = await AttachAsync(manager, record);
+            await AttachAsync(manager, record);
             // Without resuming, every torrent waits paused for the user.
             if (!resume) (record.Paused, record.Queued) = (true, false);
             else if (!record.Paused) await manager.StartAsync();

@@ -115,6 +115,8 @@ public sealed class TorrentServiceTests : ServiceTest
         Assert.Equal([Priority.Low, Priority.High], job.Manager.Files.Select(f => f.Priority));
         Assert.Equal("Фильмы", job.Category);
         Assert.Equal(2, job.Trackers.Count);
+        await service.RefreshPeersAsync(job);
+        Assert.Equal("Соединений: 0 · сидов: 0 · личей: 0", job.PeerSummary);
 
         var restored = (await StartAsyncAfter(service)).Jobs[0];
         Assert.Equal((100, 50, 1.5, "Фильмы"), (restored.Record.DownloadLimitKiB, restored.Record.UploadLimitKiB, restored.Record.RatioLimit, restored.Category));
