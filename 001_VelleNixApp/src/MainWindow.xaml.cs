@@ -109,6 +109,7 @@ public partial class MainWindow : Window, ITrayActions
 
     private async void Timer_Tick(object? sender, EventArgs e)
     {
+        string? problem = null;
         try
         {
             await service.TickAsync(DateTime.Now);
@@ -116,7 +117,7 @@ public partial class MainWindow : Window, ITrayActions
         }
         catch (Exception exception)
         {
-            EconomyText.Text = "Ошибка фоновой проверки: " + exception.Message;
+            problem = "Ошибка фоновой проверки: " + exception.Message;
         }
         var downloading = service.Jobs.Count(j => !j.IsPaused && !j.IsComplete && !j.HasError);
         SleepGuard.Update(SleepGuard.ShouldHold(service.Settings.PreventSleepWhileDownloading, downloading));
@@ -124,6 +125,7 @@ public partial class MainWindow : Window, ITrayActions
         Graph.Add(down, up);
         tray.Update($"VelleNix · ↓ {DisplayFormat.Rate(down)} · ↑ {DisplayFormat.Rate(up)}");
         UpdateView();
+        if (problem is not null) EconomyText.Text = problem;
     }
 
     private void UpdateView()
