@@ -55,8 +55,6 @@ namespace MonoTorrent.Client
     public sealed class EngineSettings(EngineSettingsBuilder values)
     {
         public string CacheDirectory => values.CacheDirectory;
-        public IPEndPoint? DhtEndPoint => values.DhtEndPoint;
-        public int MaximumConnections => values.MaximumConnections;
         public int MaximumDownloadRate => values.MaximumDownloadRate;
         public int MaximumUploadRate => values.MaximumUploadRate;
     }
@@ -83,7 +81,6 @@ namespace MonoTorrent.Client
     {
         private readonly List<TorrentManager> torrents = [];
         public EngineSettings Settings { get; private set; } = settings;
-        public IReadOnlyList<TorrentManager> Torrents => torrents;
 
         public Task<TorrentManager> AddAsync(Torrent torrent, string saveDirectory, TorrentSettings settings)
             => Add(new TorrentManager(torrent, new MagnetLink(torrent.InfoHashes, torrent.Name), saveDirectory, settings, ResumePath(torrent.InfoHashes)));
@@ -190,7 +187,7 @@ namespace MonoTorrent.Client
         public bool HasMetadata => Torrent is not null;
         public string SavePath { get; private set; }
         /// <summary>A multi-file torrent keeps its files in a folder named after it.</summary>
-        public string ContainingDirectory => Torrent is { Files.Count: > 1 } torrent ? Path.Combine(SavePath, torrent.Name) : SavePath;
+        internal string ContainingDirectory => Torrent is { Files.Count: > 1 } torrent ? Path.Combine(SavePath, torrent.Name) : SavePath;
         public TorrentSettings Settings { get; private set; }
         public TorrentState State { get; private set; } = TorrentState.Stopped;
         public Error? Error { get; private set; }

@@ -46,7 +46,7 @@ public class ReadOnlyBitField(int length)
     private readonly bool[] bits = new bool[length];
     public int Length => bits.Length;
     public bool this[int index] => bits[index];
-    public int TrueCount => bits.Count(bit => bit);
+    internal int TrueCount => bits.Count(bit => bit);
     public bool AllTrue => TrueCount == Length;
     public double PercentComplete => Length == 0 ? 0 : 100.0 * TrueCount / Length;
     internal void Set(int index, bool value) => bits[index] = value;
@@ -77,8 +77,8 @@ public sealed class Torrent
     public string Name { get; }
     public IList<ITorrentFile> Files { get; }
     public long Size => Files.Sum(file => file.Length);
-    public int PieceLength { get; }
-    public int PieceCount => PieceHashes.Length / 20;
+    internal int PieceLength { get; }
+    internal int PieceCount => PieceHashes.Length / 20;
     internal byte[] PieceHashes { get; }
     public DateTime CreationDate { get; }
     public IList<IList<string>> AnnounceUrls { get; }
