@@ -21,7 +21,7 @@ public interface ITorrentFile
     long Length { get; }
 }
 
-public sealed class TorrentFile(string path, long length, long offset, int pieceLength) : ITorrentFile
+internal sealed class TorrentFile(string path, long length, long offset, int pieceLength) : ITorrentFile
 {
     public string Path { get; } = path;
     public long Length { get; } = length;
@@ -81,7 +81,7 @@ public sealed class Torrent
     internal int PieceCount => PieceHashes.Length / 20;
     internal byte[] PieceHashes { get; }
     public DateTime CreationDate { get; }
-    public IList<IList<string>> AnnounceUrls { get; }
+    internal IList<IList<string>> AnnounceUrls { get; }
     public InfoHashes InfoHashes { get; }
 
     public static async Task<Torrent> LoadAsync(string path) => Load(await File.ReadAllBytesAsync(path));
