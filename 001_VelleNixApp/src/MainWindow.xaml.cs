@@ -119,12 +119,13 @@ public partial class MainWindow : Window, ITrayActions
         {
             problem = "Ошибка фоновой проверки: " + exception.Message;
         }
-        var downloading = service.Jobs.Count(j => !j.IsPaused && !j.IsComplete && !j.HasError);
-        SleepGuard.Update(SleepGuard.ShouldHold(service.Settings.PreventSleepWhileDownloading, downloading));
+        UpdateView();
+        // The "downloading" filter row has just counted the active downloads.
+        SleepGuard.Update(SleepGuard.ShouldHold(service.Settings.PreventSleepWhileDownloading, filters[1].Count));
         var (down, up) = (service.Jobs.Sum(j => j.DownloadRate), service.Jobs.Sum(j => j.UploadRate));
         Graph.Add(down, up);
         tray.Update($"VelleNix · ↓ {DisplayFormat.Rate(down)} · ↑ {DisplayFormat.Rate(up)}");
-        UpdateView();
+        RatesText.Text = $"Загрузка: {DisplayFormat.Rate(down)} · Отдача: {DisplayFormat.Rate(up)} · Торрентов: {service.Jobs.Count}";
         if (problem is not null) EconomyText.Text = problem;
     }
 
@@ -145,7 +146,6 @@ public partial class MainWindow : Window, ITrayActions
 
         PieceStrip.InvalidateVisual();
         PieceGrid.InvalidateVisual();
-        RatesText.Text = $"Загрузка: {DisplayFormat.Rate(service.Jobs.Sum(j => j.DownloadRate))} · Отдача: {DisplayFormat.Rate(service.Jobs.Sum(j => j.UploadRate))} · Торрентов: {service.Jobs.Count}";
         var economy = service.EconomyActive(DateTime.Now);
         EconomyButton.IsChecked = service.Settings.AltSpeedLimits;
         EconomyText.Text = economy ? "Экономный режим" : "";
