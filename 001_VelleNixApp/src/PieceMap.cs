@@ -55,19 +55,17 @@ public sealed class PieceMap : FrameworkElement
 
     private void DrawGrid(DrawingContext context, ReadOnlyBitField bits)
     {
-        Layout(bits.Length, out var columns, out var rows);
+        // From 8000 pieces each cell stands for a group; with 10000 pieces the step is 2, so 5000
+        // cells are drawn, and the grid is laid out for the cells.
+        var step = Math.Max(1, bits.Length / 4000);
+        Layout((bits.Length + step - 1) / step, out var columns, out var rows);
         var cell = ActualWidth / columns;
         var rowHeight = ActualHeight / rows;
         var size = Math.Max(1, Math.Min(cell, rowHeight) - 1);
-        // Above 4000 pieces each cell stands for a group; with 10000 pieces the step is 2, so 5000
-        // cells are drawn.
-        var step = Math.Max(1, bits.Length / 4000);
         for (var index = 0; index < bits.Length; index += step)
         {
             var complete = true;
             for (var end = index; end < Math.Min(index + step, bits.Length) && complete; end++) complete = bits[end];
-            // Cells are placed by group index, while Layout sizes the grid for every piece, so
-            // with step above 1 the drawn cells fill only the upper rows.
             var column = index / step % columns;
             var row = index / step / columns;
             context.DrawRoundedRectangle(complete ? Full : Empty, null,
@@ -88,13 +86,16 @@ public sealed class PieceMap : FrameworkElement
     {
         base.OnMouseMove(e);
         if (Compact || Bits is not { } bits || bits.Length == 0 || ActualWidth <= 0) return;
-        Layout(bits.Length, out var columns, out var rows);
+        // Hit testing uses the same grouping and Layout as DrawGrid: the tooltip names the first
+        // piece of the cell and the cell's state.
+        var step = Math.Max(1, bits.Length / 4000);
+        Layout((bits.Length + step - 1) / step, out var columns, out var rows);
         var position = e.GetPosition(this);
-        // Hit testing uses the same Layout as DrawGrid and ignores the grouping step, so the
-        // tooltip matches cells only while step is 1.
         var column = (int)(position.X / (ActualWidth / columns));
         var row = (int)(position.Y / (ActualHeight / rows));
-        var piece = row * columns + column;
-        ToolTip = piece >= 0 && piece < bits.Length ? $"Кусок {piece + 1} из {bits.Length}: {(bits[piece] ? "скачан" : "не скачан")}" : null;
+        var piece = (row * columns + column) * step;
+        var complete = true;
+        for (var end = piece; end >= 0 && end < Math.Min(piece + step, bits.Length) && complete; end++) complete = bits[end];
+        ToolTip = piece >= 0 && piece < bits.Length ? $"Кусок {piece + 1} из {bits.Length}: {(complete ? "скачан" : "не скачан")}" : null;
     }
 }
