@@ -18,8 +18,13 @@ internal sealed class TrayIcon : IDisposable
         appIcon = LoadIcon();
         icon = new NotifyIcon { Icon = appIcon, Text = "VelleNix", Visible = true };
         var menu = new ContextMenuStrip { ShowImageMargin = false };
-        // Меню пересобирается при каждом открытии по свежему состоянию.
-        menu.Opening += (_, _) => Fill(menu.Items, TrayMenu.Build(state(), actions));
+        // Меню пересобирается при каждом открытии по свежему состоянию. An empty menu's Opening
+        // arrives cancelled, so the cancel is cleared once the items are in.
+        menu.Opening += (_, e) =>
+        {
+            Fill(menu.Items, TrayMenu.Build(state(), actions));
+            e.Cancel = menu.Items.Count == 0;
+        };
         icon.ContextMenuStrip = menu;
         icon.DoubleClick += (_, _) => OpenRequested?.Invoke(this, EventArgs.Empty);
     }
