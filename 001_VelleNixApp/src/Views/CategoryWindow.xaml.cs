@@ -95,9 +95,9 @@ public partial class CategoryWindow : Window
 
     void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter closes the dialog instead of applying, and is swallowed so the focused button does
+        // Escape closes the dialog without applying, and is swallowed so the focused control does
         // not also act on it.
-        if (e.Key != Key.Enter) return;
+        if (e.Key != Key.Escape) return;
         e.Handled = true;
         if (!_applying)
             Close();

@@ -111,8 +111,8 @@ public partial class MoveTorrentWindow : Window
 
     void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Enter cancels rather than confirms, so a stray key press never starts a move.
-        if (e.Key != System.Windows.Input.Key.Enter) return;
+        // Escape cancels; only the move button starts a move.
+        if (e.Key != System.Windows.Input.Key.Escape) return;
         e.Handled = true;
         if (!_applying)
             Close();

@@ -126,8 +126,8 @@ public partial class RemoveTorrentWindow : Window
 
     void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter closes without removing; only the confirm button sets DialogResult.
-        if (e.Key != Key.Enter) return;
+        // Escape closes without removing; only the confirm button sets DialogResult.
+        if (e.Key != Key.Escape) return;
         e.Handled = true;
         Close();
     }
