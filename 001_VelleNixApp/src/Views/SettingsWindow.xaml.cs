@@ -648,8 +648,8 @@ public partial class SettingsWindow
             // A copy is kept so that later edits to the candidate cannot change what the dialog
             // treats as saved.
             _applied = candidate.Clone();
-            // This flag tells OnClosing not to bring back the theme that was active when the
-            // dialog opened.
+            // This flag tells OnClosing to bring back the saved theme instead of the one that was
+            // active when the dialog opened.
             _saved = true;
             MarkClean();
             RefreshStateTexts();
@@ -783,8 +783,8 @@ public partial class SettingsWindow
         // still need it.
         if (_isSaving)
             e.Cancel = true;
-        // Closing without a successful save takes back the theme previewed by the radios.
-        if (!e.Cancel && !_saved)
-            ThemeManager.Apply(_originalDarkTheme);
+        // Closing takes back a theme previewed by the radios and not saved.
+        if (!e.Cancel)
+            ThemeManager.Apply(_saved ? _applied.DarkTheme : _originalDarkTheme);
     }
 }
