@@ -55,8 +55,13 @@ public partial class RssWindow : Window
             saveTimer.Stop();
             await SaveAsync();
         };
-        // This stops a pending delayed save from firing after the window has closed.
-        Closing += (_, _) => saveTimer.Stop();
+        // A pending delayed save runs at once when the window closes, so the last edits are kept.
+        Closing += (_, _) =>
+        {
+            if (!saveTimer.IsEnabled) return;
+            saveTimer.Stop();
+            _ = SaveAsync();
+        };
     }
 
     private void QueueSave()
@@ -67,10 +72,10 @@ public partial class RssWindow : Window
         saveTimer.Start();
     }
 
-    private async Task SaveAsync()
+    private async Task<bool> SaveAsync()
     {
-        try { await rss.SaveAsync(); }
-        catch (Exception ex) { SummaryText.Text = "Не удалось сохранить подписки: " + ex.Message; }
+        try { await rss.SaveAsync(); return true; }
+        catch (Exception ex) { SummaryText.Text = "Не удалось сохранить подписки: " + ex.Message; return false; }
     }
 
     private async void AddFeed_Click(object sender, RoutedEventArgs e)
@@ -98,10 +103,10 @@ public partial class RssWindow : Window
         rows.Add(row);
         RefreshEmptyState();
         NewFeedBox.Clear();
-        await SaveAsync();
-
-        // Сразу проверяем новую подписку, чтобы пользователь увидел результат.
-        SummaryText.Text = "Подписка добавлена. Проверяем ленту…";
+        // Сразу проверяем новую подписку, чтобы пользователь увидел результат. A failed save
+        // keeps its message in the summary.
+        if (await SaveAsync())
+            SummaryText.Text = "Подписка добавлена. Проверяем ленту…";
         // The busy flag is raised only after the save, so other checks and removals are blocked
         // during the initial refresh.
         busy = true;
@@ -189,8 +194,8 @@ public partial class RssWindow : Window
         // The pending delayed save is cancelled first so that the explicit save below is not
         // followed by a second, redundant one.
         saveTimer.Stop();
-        await SaveAsync();
-        Close();
+        // A failed save keeps the window open with its message.
+        if (await SaveAsync()) Close();
     }
 
     /// <summary>
@@ -207,8 +212,7 @@ public partial class RssWindow : Window
 
     private async Task SaveAndCloseAsync()
     {
-        await SaveAsync();
-        Close();
+        if (await SaveAsync()) Close();
     }
 
     /// <summary>Показывает подпись, которая видна только когда подписок нет.</summary>
