@@ -10,7 +10,7 @@ public static class InternetArchive
     /// <summary>
     /// Rows are clamped to 1–100. A blank query throws.
     /// </summary>
-    public static string SearchUrl(string query, int rows = 30)
+    public static string SearchUrl(string query, int rows = DefaultRows)
     {
         if (string.IsNullOrWhiteSpace(query)) throw new ArgumentException("Пустой поисковый запрос.");
         rows = Math.Clamp(rows, 1, 100);

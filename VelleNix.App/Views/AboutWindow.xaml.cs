@@ -49,10 +49,10 @@ public partial class AboutWindow : Window
 
         AssociationLine.Text =
             "Привязка к системе: .torrent — " +
-            (TorrentFileAssociation.IsRegistered(".torrent", "VelleNix.Torrent")
+            (TorrentFileAssociation.IsRegistered(TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId)
                 ? "с VelleNix" : "не с VelleNix") +
             ", magnet — " +
-            (TorrentFileAssociation.IsProtocolRegistered("magnet", "VelleNix.Magnet")
+            (TorrentFileAssociation.IsProtocolRegistered(TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId)
                 ? "с VelleNix" : "не с VelleNix") + ".";
 
         DataLine.Text = "Настройки, список загрузок и кэш хранятся только на этом компьютере: " + dataDirectory;

@@ -56,9 +56,9 @@ public partial class SettingsWindow
         _sections = [PageInterface, PageDownloads, PageQueue, PageSpeed, PageNetwork];
         // The registry is read once on open; these values are the base against which PersistAsync
         // finds changes and rolls them back.
-        _originalAutostart = WindowsAutostart.IsEnabled("VelleNix");
-        _originalAssociation = TorrentFileAssociation.IsRegistered(".torrent", "VelleNix.Torrent");
-        _originalMagnet = TorrentFileAssociation.IsProtocolRegistered("magnet", "VelleNix.Magnet");
+        _originalAutostart = WindowsAutostart.IsEnabled(WindowsAutostart.AppValueName);
+        _originalAssociation = TorrentFileAssociation.IsRegistered(TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId);
+        _originalMagnet = TorrentFileAssociation.IsProtocolRegistered(TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId);
         // The caption can be styled only once the window has a native handle, which exists from
         // SourceInitialized on.
         SourceInitialized += (_, _) => ThemeManager.UpdateCaption(this);
@@ -146,9 +146,9 @@ public partial class SettingsWindow
         // The period is read through TrafficLedger rather than straight from the setting, so the
         // field shows the value the ledger actually uses.
         TrafficPeriodTextBox.Text = TrafficLedger.PeriodDays(settings).ToString(CultureInfo.InvariantCulture);
-        TrafficBothRadio.IsChecked = settings.TrafficDirection == 0;
-        TrafficUploadRadio.IsChecked = settings.TrafficDirection == 1;
-        TrafficDownloadRadio.IsChecked = settings.TrafficDirection == 2;
+        TrafficBothRadio.IsChecked = settings.TrafficDirection == TrafficLedger.BothDirections;
+        TrafficUploadRadio.IsChecked = settings.TrafficDirection == TrafficLedger.UploadedOnly;
+        TrafficDownloadRadio.IsChecked = settings.TrafficDirection == TrafficLedger.DownloadedOnly;
     }
 
     private void RefreshStateTexts()
@@ -157,8 +157,8 @@ public partial class SettingsWindow
         TrafficReadout.Text = TrafficLedger.Summary(_applied, DateTime.Now);
         // Реестр могли поменять и другой программой — состояние привязки
         // показываем из реестра, а не доверяем запомненному в настройках.
-        var torrentOurs = TorrentFileAssociation.IsRegistered(".torrent", "VelleNix.Torrent");
-        var magnetOurs = TorrentFileAssociation.IsProtocolRegistered("magnet", "VelleNix.Magnet");
+        var torrentOurs = TorrentFileAssociation.IsRegistered(TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId);
+        var magnetOurs = TorrentFileAssociation.IsProtocolRegistered(TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId);
         AssociationState.Text = $"Сейчас в реестре: .torrent — {(torrentOurs ? "с VelleNix" : "не с нами")}, magnet — {(magnetOurs ? "с VelleNix" : "не с нами")}. " +
             "Привязки уровня текущего пользователя: системные настройки других программ не меняются. " +
             "Для остальных типов файлов VelleNix придётся выбрать в параметрах Windows — молча назначить себя Windows не позволяет.";
@@ -579,8 +579,8 @@ public partial class SettingsWindow
         candidate.RecheckAssociationOnStartup = AssociationRecheckCheckBox.IsChecked == true;
         candidate.TrafficLimitMiB = trafficLimit;
         candidate.TrafficPeriodDays = trafficPeriod;
-        candidate.TrafficDirection = TrafficUploadRadio.IsChecked == true ? 1
-            : TrafficDownloadRadio.IsChecked == true ? 2 : 0;
+        candidate.TrafficDirection = TrafficUploadRadio.IsChecked == true ? TrafficLedger.UploadedOnly
+            : TrafficDownloadRadio.IsChecked == true ? TrafficLedger.DownloadedOnly : TrafficLedger.BothDirections;
         candidate.MaxActiveTotal = maxTotal;
         candidate.SeedingHasPriority = SeedingPriorityCheckBox.IsChecked == true;
         candidate.MinSeedingMinutes = minSeeding;
@@ -600,18 +600,18 @@ public partial class SettingsWindow
         // the last save, so an unchanged box never rewrites the registry.
         if (autostart != _originalAutostart)
             registry.Add(("автозапуск",
-                () => WindowsAutostart.Set(autostart, exe!, "VelleNix"),
-                () => WindowsAutostart.Set(_originalAutostart, exe!, "VelleNix")));
+                () => WindowsAutostart.Set(autostart, exe!, WindowsAutostart.AppValueName),
+                () => WindowsAutostart.Set(_originalAutostart, exe!, WindowsAutostart.AppValueName)));
         var torrent = AssociateCheckBox.IsChecked == true;
         if (torrent != _originalAssociation)
             registry.Add(("ассоциацию .torrent",
-                () => TorrentFileAssociation.Set(torrent, exe!, ".torrent", "VelleNix.Torrent"),
-                () => TorrentFileAssociation.Set(_originalAssociation, exe!, ".torrent", "VelleNix.Torrent")));
+                () => TorrentFileAssociation.Set(torrent, exe!, TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId),
+                () => TorrentFileAssociation.Set(_originalAssociation, exe!, TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId)));
         var magnet = MagnetCheckBox.IsChecked == true;
         if (magnet != _originalMagnet)
             registry.Add(("привязку magnet",
-                () => TorrentFileAssociation.SetProtocol(magnet, exe!, "magnet", "VelleNix.Magnet"),
-                () => TorrentFileAssociation.SetProtocol(_originalMagnet, exe!, "magnet", "VelleNix.Magnet")));
+                () => TorrentFileAssociation.SetProtocol(magnet, exe!, TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId),
+                () => TorrentFileAssociation.SetProtocol(_originalMagnet, exe!, TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId)));
         SetSaving(true);
         // Only steps that succeeded are listed here, so a rollback never undoes a step that was
         // not carried out.
@@ -691,16 +691,16 @@ public partial class SettingsWindow
     /// нажатой, и следующее «Сохранить» ничего не сделает, а настройки сохранит.</summary>
     private void RestoreCheckBox(string label)
     {
-        AutostartCheckBox.IsChecked = WindowsAutostart.IsEnabled("VelleNix");
-        AssociateCheckBox.IsChecked = TorrentFileAssociation.IsRegistered(".torrent", "VelleNix.Torrent");
-        MagnetCheckBox.IsChecked = TorrentFileAssociation.IsProtocolRegistered("magnet", "VelleNix.Magnet");
+        AutostartCheckBox.IsChecked = WindowsAutostart.IsEnabled(WindowsAutostart.AppValueName);
+        AssociateCheckBox.IsChecked = TorrentFileAssociation.IsRegistered(TorrentFileAssociation.DefaultExtension, TorrentFileAssociation.ProgId);
+        MagnetCheckBox.IsChecked = TorrentFileAssociation.IsProtocolRegistered(TorrentFileAssociation.MagnetScheme, TorrentFileAssociation.MagnetProgId);
     }
 
     private void DefaultApps_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:defaultapps") { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(TorrentFileAssociation.DefaultAppsUri) { UseShellExecute = true });
         }
         catch (Exception exception)
         {

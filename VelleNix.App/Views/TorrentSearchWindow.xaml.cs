@@ -70,8 +70,7 @@ public partial class TorrentSearchWindow : Window
 
         try
         {
-            // Asks for at most 30 results.
-            var json = await http.GetStringAsync(InternetArchive.SearchUrl(query, 30));
+            var json = await http.GetStringAsync(InternetArchive.SearchUrl(query, InternetArchive.DefaultRows));
             var found = InternetArchive.ParseSearch(json);
 
             items.Clear();
