@@ -9,23 +9,19 @@ namespace VelleNix.App;
 /// </summary>
 public static class TrayMenu
 {
-    /// <summary>
-    /// Entries with an empty label and the fourth flag set act as separators; the second flag
-    /// enables an entry and the third marks it checked.
-    /// </summary>
     public static IReadOnlyList<TrayEntry> Build(TrayState state, ITrayActions actions) =>
     [
-        new TrayEntry(state.WindowVisible ? "Скрыть окно" : "Показать окно", true, false, false, actions.ToggleWindow),
-        new TrayEntry("", true, false, true, null),
-        new TrayEntry("Приостановить все торренты", state.AnyRunning, false, false, actions.PauseAll),
-        new TrayEntry("Возобновить все торренты", state.AnyPaused, false, false, actions.ResumeAll),
-        new TrayEntry("", true, false, true, null),
-        new TrayEntry("Ограничение загрузки", true, false, false, null, LimitEntries(state.DownloadLimit, actions.SetDownloadLimit)),
-        new TrayEntry("Ограничение отдачи", true, false, false, null, LimitEntries(state.UploadLimit, actions.SetUploadLimit)),
-        new TrayEntry("Экономный режим", true, state.AltSpeed, false, () => actions.SetAltSpeed(!state.AltSpeed)),
-        new TrayEntry("", true, false, true, null),
-        new TrayEntry("Сайт vendor.example", true, false, false, actions.OpenSite),
-        new TrayEntry("Выход", true, false, false, actions.Exit),
+        new TrayEntry(state.WindowVisible ? "Скрыть окно" : "Показать окно", Invoke: actions.ToggleWindow),
+        new TrayEntry("", Separator: true),
+        new TrayEntry("Приостановить все торренты", state.AnyRunning, Invoke: actions.PauseAll),
+        new TrayEntry("Возобновить все торренты", state.AnyPaused, Invoke: actions.ResumeAll),
+        new TrayEntry("", Separator: true),
+        new TrayEntry("Ограничение загрузки", Children: LimitEntries(state.DownloadLimit, actions.SetDownloadLimit)),
+        new TrayEntry("Ограничение отдачи", Children: LimitEntries(state.UploadLimit, actions.SetUploadLimit)),
+        new TrayEntry("Экономный режим", Checked: state.AltSpeed, Invoke: () => actions.SetAltSpeed(!state.AltSpeed)),
+        new TrayEntry("", Separator: true),
+        new TrayEntry("Сайт vendor.example", Invoke: actions.OpenSite),
+        new TrayEntry("Выход", Invoke: actions.Exit),
     ];
 
     /// <summary>
@@ -44,7 +40,6 @@ public static class TrayMenu
     /// </summary>
     private static IReadOnlyList<TrayEntry> LimitEntries(int current, Action<int> apply) =>
         Limits
-            .Select(limit => new TrayEntry(
-                LimitLabel(limit), true, limit == current, false, () => apply(limit)))
+            .Select(limit => new TrayEntry(LimitLabel(limit), Checked: limit == current, Invoke: () => apply(limit)))
             .ToList();
 }
