@@ -20,7 +20,7 @@ public sealed class SearchRow
         {
             var parts = new[]
             {
-                Item.Size > 0 ? VelleNix.Core.DisplayFormat.Bytes(Item.Size) : "",
+                Item.Size > 0 ? DisplayFormat.Bytes(Item.Size) : "",
                 MediaLabel(Item.MediaType),
                 Item.Downloads > 0 ? $"скачиваний: {Item.Downloads}" : "",
                 Item.Published?.ToString("dd.MM.yyyy") ?? "",

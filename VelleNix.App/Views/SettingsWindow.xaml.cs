@@ -724,7 +724,7 @@ public partial class SettingsWindow
     {
         // A comma is turned into a dot, so "1,5" and "1.5" both give 1.5; infinities and NaN are
         // rejected.
-        if (double.TryParse(box.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
+        if (double.TryParse(box.Text.Trim().Replace(',', '.'), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out value) && double.IsFinite(value) && value >= 0 && value <= 1000)
             return true;
         value = 0;
