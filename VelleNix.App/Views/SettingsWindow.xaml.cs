@@ -127,7 +127,7 @@ public partial class SettingsWindow
         StartMinimizedCheckBox.IsChecked = settings.StartMinimized;
         PreventSleepCheckBox.IsChecked = settings.PreventSleepWhileDownloading;
         AssociationRecheckCheckBox.IsChecked = settings.RecheckAssociationOnStartup;
-        MonthlyControls(settings);
+        LoadQueueAndTrafficValues(settings);
         // These three boxes show what was read from the registry in the constructor, not any saved
         // setting, since the registry is where the real state lives.
         AutostartCheckBox.IsChecked = _originalAutostart;
@@ -135,7 +135,7 @@ public partial class SettingsWindow
         MagnetCheckBox.IsChecked = _originalMagnet;
     }
 
-    private void MonthlyControls(AppSettings settings)
+    private void LoadQueueAndTrafficValues(AppSettings settings)
     {
         MaxTotalTextBox.Text = settings.MaxActiveTotal.ToString(CultureInfo.InvariantCulture);
         SeedingPriorityCheckBox.IsChecked = settings.SeedingHasPriority;
