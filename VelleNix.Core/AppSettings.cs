@@ -1,6 +1,5 @@
 namespace VelleNix.Core;
 
-/// <summary>Настройки •</summary>
 public sealed class AppSettings
 {
     /// <summary>

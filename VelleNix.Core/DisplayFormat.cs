@@ -1,6 +1,5 @@
 namespace VelleNix.Core;
 
-/// <summary>Форматирование •</summary>
 public static class DisplayFormat
 {
     public static string Bytes(double bytes)

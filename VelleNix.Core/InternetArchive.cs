@@ -1,6 +1,5 @@
 namespace VelleNix.Core;
 
-/// <summary>Поиск •</summary>
 public static class InternetArchive
 {
     public const int DefaultRows = 30;

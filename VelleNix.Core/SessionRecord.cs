@@ -2,7 +2,6 @@ using MonoTorrent;
 
 namespace VelleNix.Core;
 
-/// <summary>Сессия •</summary>
 public sealed class SessionRecord
 {
     public string Source { get; set; } = "";

@@ -1,6 +1,5 @@
 namespace VelleNix.Core;
 
-/// <summary>Расписание •</summary>
 public static class SpeedSchedule
 {
     public static bool IsActive(AppSettings settings, DateTime now)

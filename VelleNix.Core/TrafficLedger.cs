@@ -1,6 +1,5 @@
 namespace VelleNix.Core;
 
-/// <summary>Учёт •</summary>
 public static class TrafficLedger
 {
     public const int BothDirections = 0;
